@@ -55,7 +55,7 @@ namespace Xtract
         private static bool IsLocalMaximum(int index, MS spec)
         {
             // Rejects indexes below 2 because the shoulder checks below read index-2. The caller
-            // starts lIndex at 3 or above when i < 2.
+            // starts lIndex at 2 or above.
             if (index < 2)
                 return false;
             // May read index+1 and index+2. The caller's lIndex + 3 < Count bound keeps index+2
@@ -117,9 +117,9 @@ namespace Xtract
                 if (Utils.NearlyEquals(spec.intensities[i], 0))
                     continue;
                 int sIndex = i;
-                // Starting at i+3 when i < 2 keeps the first candidate out of IsLocalMaximum's
+                // Starting at 2 or above keeps the first candidate out of IsLocalMaximum's
                 // index < 2 rejection.
-                int lIndex = i < 2 ? i + 3 : i;
+                int lIndex = Math.Max(i, 2);
                 while (!IsLocalMaximum(lIndex, spec) && lIndex + 3 < spec.masses.Count)
                 {
                     lIndex++;
