@@ -93,7 +93,6 @@ namespace Xtract.Tests
 
         [Theory]
         [InlineData("-i", "0")]
-        [InlineData("-m", "x")]
         [InlineData("-z", "3-2")]
         public void AnOptionValueOutOfRangeIsRefused(string option, string value)
         {

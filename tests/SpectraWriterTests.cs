@@ -113,6 +113,16 @@ namespace Xtract.Tests
         }
 
         [Fact]
+        public void ThirtyTwoBitPeaksAreReadInTheirOrder()
+        {
+            string input = Save("in.mzXML", MzXml(Scan(1, 1, 1, "", new[] { 100.5, 10, 200.25, 20, 300.0, 30 }, precision: 32)));
+
+            Run("-ms1", input);
+
+            Assert.EndsWith("\n100.50000 10.0\n200.25000 20.0\n300.00000 30.0\n", Read("in.ms1"));
+        }
+
+        [Fact]
         public void Ms3SpectraAreWrittenOnlyWhenAskedFor()
         {
             string input = Save("in.mzXML", MzXml(
