@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Xml;
@@ -43,8 +44,8 @@ namespace Xtract
         }
 
         /// <summary>
-        /// Drop is the failure path: it disposes the reader and calls writer.Drop. Close and Finish
-        /// call Close on the reader, and Finish also logs completion.
+        /// Drop is the failure path: it disposes the readers and calls writer.Drop. Close and Finish
+        /// call Close on the readers, and Finish also logs completion.
         /// </summary>
         public void Drop()
         {
@@ -53,6 +54,7 @@ namespace Xtract
             {
                 xmlReader.Dispose();
             }
+            rootXmlReader.Dispose();
             if (writer != null)
             {
                 writer.Drop();
@@ -69,6 +71,7 @@ namespace Xtract
             {
                 xmlReader.Close();
             }
+            rootXmlReader.Close();
             if (writer != null)
             {
                 writer.Close();
@@ -82,6 +85,7 @@ namespace Xtract
             {
                 xmlReader.Close();
             }
+            rootXmlReader.Close();
             if (writer != null)
             {
                 writer.Finish();
@@ -239,7 +243,7 @@ namespace Xtract
                 spec.scanNo = Convert.ToInt32(xmlReader.GetAttribute("num"));
                 string retentionTime = xmlReader.GetAttribute("retentionTime");
                 retentionTime = retentionTime.Substring(2);
-                spec.retentionTime = Convert.ToDouble(retentionTime.Substring(0, retentionTime.Length - 1));
+                spec.retentionTime = Convert.ToDouble(retentionTime.Substring(0, retentionTime.Length - 1), CultureInfo.InvariantCulture);
                 string instrumentID = xmlReader.GetAttribute("msInstrumentID");
                 // When the attribute is absent, MS1 scans map to instrument "1" and others to "2".
                 if (instrumentID == null)
@@ -332,9 +336,9 @@ namespace Xtract
             else if (xmlReader.Name == "precursorMz")
             {
                 spec.lowerCharge = spec.upperCharge = Convert.ToInt32(xmlReader.GetAttribute("precursorCharge"));
-                string act = xmlReader.GetAttribute("activationMethod").ToUpper();
-                // StartsWith also matches ETD-prefixed method names. Unrecognised methods keep the
-                // earlier default.
+                string act = (xmlReader.GetAttribute("activationMethod") ?? "").ToUpper();
+                // StartsWith also matches ETD-prefixed method names. Unrecognised or absent methods
+                // keep the earlier default.
                 if (act.StartsWith("ETD"))
                 {
                     spec.activationType = ActivationType.ETD;
@@ -435,8 +439,9 @@ namespace Xtract
                 }
                 else if (xmlReader.GetAttribute("name") == "scan start time")
                 {
-                    // Converts minutes to seconds, so 2.5 becomes 150.
-                    spec.retentionTime = Convert.ToDouble(xmlReader.GetAttribute("value")) * 60;
+                    // Converts minutes to seconds, so 2.5 becomes 150; a time in seconds is kept.
+                    spec.retentionTime = Convert.ToDouble(xmlReader.GetAttribute("value"), CultureInfo.InvariantCulture)
+                        * (xmlReader.GetAttribute("unitName") == "second" ? 1 : 60);
                 }
                 else if (xmlReader.GetAttribute("name") == "filter string")
                 {
@@ -480,18 +485,18 @@ namespace Xtract
                 }
                 else if (xmlReader.GetAttribute("name") == "ion injection time")
                 {
-                    spec.ionInjectionTime = Convert.ToDouble(xmlReader.GetAttribute("value"));
+                    spec.ionInjectionTime = Convert.ToDouble(xmlReader.GetAttribute("value"), CultureInfo.InvariantCulture);
                 }
                 else if (xmlReader.GetAttribute("name") == "isolation window target m/z")
                 {
-                    spec.activationCenter = Convert.ToDouble(xmlReader.GetAttribute("value"));
+                    spec.activationCenter = Convert.ToDouble(xmlReader.GetAttribute("value"), CultureInfo.InvariantCulture);
                 }
                 else if (xmlReader.GetAttribute("name") == "selected ion m/z")
                 {
                     // The selected ion m/z is used only while no monoisotopic value is set. The
                     // trailer-extra userParam below overwrites it unconditionally.
                     if (spec.monoIsotopicMz < ConstantParams.EPS)
-                        spec.monoIsotopicMz = Convert.ToDouble(xmlReader.GetAttribute("value"));
+                        spec.monoIsotopicMz = Convert.ToDouble(xmlReader.GetAttribute("value"), CultureInfo.InvariantCulture);
                 }
                 else if (xmlReader.GetAttribute("name") == "charge state")
                 {
@@ -500,7 +505,7 @@ namespace Xtract
             }
             else if (xmlReader.Name == "userParam" && xmlReader.GetAttribute("name") == "[Thermo Trailer Extra]Monoisotopic M/Z:")
             {
-                spec.monoIsotopicMz = Convert.ToDouble(xmlReader.GetAttribute("value"));
+                spec.monoIsotopicMz = Convert.ToDouble(xmlReader.GetAttribute("value"), CultureInfo.InvariantCulture);
             }
             else if (xmlReader.Name == "binaryDataArray")
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Ionic.Zlib;
@@ -42,6 +43,23 @@ namespace Xtract.Tests
         protected static string Run(params string[] args)
         {
             return Capture(() => Program.Run(args));
+        }
+
+        /// <summary>
+        /// Program.Run under a culture that writes decimals with a comma.
+        /// </summary>
+        protected static string RunWithCommaDecimals(params string[] args)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                return Run(args);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         protected static string Capture(Action action)
@@ -125,7 +143,7 @@ namespace Xtract.Tests
         {
             return $"<spectrum index=\"{scan - 1}\" id=\"controllerType=0 controllerNumber=1 scan={scan}\">"
                 + $"<cvParam name=\"ms level\" value=\"{level}\"/><cvParam name=\"centroid spectrum\"/>"
-                + $"<scanList><scan><cvParam name=\"scan start time\" value=\"0.5\"/><cvParam name=\"filter string\" value=\"{filter}\"/>"
+                + $"<scanList><scan><cvParam name=\"scan start time\" value=\"0.5\" unitName=\"minute\"/><cvParam name=\"filter string\" value=\"{filter}\"/>"
                 + "<cvParam name=\"ion injection time\" value=\"20\"/></scan></scanList>" + precursor
                 + "<binaryDataArrayList>" + BinaryDataArray(mz, "m/z array") + BinaryDataArray(intensity, "intensity array")
                 + "</binaryDataArrayList></spectrum>";

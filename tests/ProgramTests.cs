@@ -27,7 +27,7 @@ namespace Xtract.Tests
             string input = Save("in.mzXML", SampleMzXml());
             string outDir = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
 
-            Run("-ms", "-o", outDir, input);
+            RunWithCommaDecimals("-ms", "-o", outDir, input);
 
             Assert.Equal(new[] { "in.CID.FTMS.ms2", "in.ETD.ITMS.ms2", "in.HCD.FTMS.ms2", "in.ms1" }, Files(outDir));
             Assert.Equal(Header + "S\t1\t1\nI\tRetTime\t1.5\nI\tIonInjectionTime\t0\nI\tInstrumentType\tFTMS\n"
@@ -35,6 +35,11 @@ namespace Xtract.Tests
             Assert.Equal(Header + "S\t2\t2\t500.25000\nI\tRetTime\t2.5\nI\tIonInjectionTime\t0\nI\tInstrumentType\tFTMS\n"
                 + "I\tActivationType\tHCD\nI\tPrecursorScan\t1\nI\tActivationCenter\t500.25000\nI\tMonoisotopicMz\t500.25000\n"
                 + "Z\t2\t999.49272\n150.00000 5.5\n250.00000 7.5\n", Read("out/in.HCD.FTMS.ms2"));
+
+            // activationMethod is optional; without it the scan stays HCD.
+            string noMethod = Save("plain.mzXML", MzXml(Scan(2, 2, 1, "<precursorMz precursorCharge=\"2\">500.25</precursorMz>", new[] { 150.0, 5.5 })));
+            Run("-ms2", noMethod);
+            Assert.Contains("S\t2\t2\t500.25000\n", Read("plain.HCD.FTMS.ms2"));
         }
 
         [Fact]
@@ -42,12 +47,16 @@ namespace Xtract.Tests
         {
             string input = Save("in.mzML", SampleMzML());
 
-            Run(input);
+            RunWithCommaDecimals(input);
 
             Assert.Equal(new[] { "in.HCD.FTMS.ms2", "in.ms1", "in.mzML" }, Files());
             Assert.Equal(Header + "S\t2\t2\t500.25000\nI\tRetTime\t30\nI\tIonInjectionTime\t20\nI\tInstrumentType\tFTMS\n"
                 + "I\tActivationType\tHCD\nI\tPrecursorScan\t1\nI\tActivationCenter\t500.30000\nI\tMonoisotopicMz\t500.25000\n"
                 + "Z\t2\t999.49272\n150.00000 5.5\n250.00000 7.5\n", Read("in.HCD.FTMS.ms2"));
+
+            Save("seconds.mzML", SampleMzML().Replace("value=\"0.5\" unitName=\"minute\"", "value=\"30\" unitName=\"second\""));
+            Run(Path.Combine(dir, "seconds.mzML"));
+            Assert.Contains("I\tRetTime\t30\n", Read("seconds.ms1"));
         }
 
         [Fact]
@@ -142,6 +151,9 @@ namespace Xtract.Tests
             Assert.Contains("<Exception>: Unexpected end of file", output);
             Assert.Contains("<Exception>: Could not find file '" + missing, output);
             Assert.Equal(new[] { "bad.mzML", "good.ms1", "good.mzXML" }, Files());
+            // Both inputs are released, whether dropped or finished.
+            File.Open(truncated, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Open(good, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }
