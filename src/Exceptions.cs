@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 namespace Xtract
 {
@@ -26,12 +27,13 @@ namespace Xtract
         /// </summary>
         public BasicException()
         {
-            // Looks up a public static PROMPT field on the runtime type by reflection.
+            // Looks up a public static PROMPT field on the runtime type or a base class by reflection.
             // GetValue(null) works because the field is static. If no such field is found, err_msg
             // stays null and Message returns null.
-            if (this.GetType().GetField("PROMPT") != null)
+            BindingFlags flags = BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+            if (this.GetType().GetField("PROMPT", flags) != null)
             {
-                err_msg = this.GetType().GetField("PROMPT").GetValue(null).ToString();
+                err_msg = this.GetType().GetField("PROMPT", flags).GetValue(null).ToString();
             }
         }
 
