@@ -54,8 +54,8 @@ namespace Xtract.Tests
                 + "I\tActivationType\tHCD\nI\tPrecursorScan\t1\nI\tActivationCenter\t500.30000\nI\tMonoisotopicMz\t500.25000\n"
                 + "Z\t2\t999.49272\n150.00000 5.5\n250.00000 7.5\n", Read("in.HCD.FTMS.ms2"));
 
-            Save("seconds.mzML", SampleMzML().Replace("value=\"0.5\" unitName=\"minute\"", "value=\"30\" unitName=\"second\""));
-            Run(Path.Combine(dir, "seconds.mzML"));
+            string seconds = Save("seconds.mzML", SampleMzML().Replace("value=\"0.5\" unitName=\"minute\"", "value=\"30\" unitName=\"second\""));
+            Run(seconds);
             Assert.Contains("I\tRetTime\t30\n", Read("seconds.ms1"));
         }
 
