@@ -1,9 +1,4 @@
-using System.Xml.Serialization;
-using Microsoft.Win32;
-using System.Xml.Schema;
-using Ionic.Zlib;
 using Mono.Options;
-using System.Security.Cryptography;
 using System;
 using System.Collections.Generic;
 using System.IO;
