@@ -175,7 +175,7 @@ namespace Xtract
                     }
                     else
                     {
-                        tmp_m = GetSingleMass4MaxQuantCentroided(new int[] { lIndex - 1, lIndex, lIndex + 1 }, spec); ;
+                        tmp_m = GetSingleMass4MaxQuantCentroided(new int[] { lIndex - 1, lIndex, lIndex + 1 }, spec);
                     }
                     tmp_intensities.Add(tmp_i);
                     tmp_masses.Add(tmp_m);

@@ -61,9 +61,9 @@ namespace Xtract
             }
         }
 
-        //
-        // 摘要:
-        //     Closes the mzXML file.
+        /// <summary>
+        /// Closes the mzXML file.
+        /// </summary>
         public void Close()
         {
             isOpen = false;
@@ -311,13 +311,13 @@ namespace Xtract
                     {
                         Array.Reverse(data);
                     }
-                    int dataLen1 = data.Length / (4 + 4);
-                    float[] tmp_array32 = new float[dataLen1 * 2];
-                    spec.masses = new List<double>(dataLen1);
-                    spec.intensities = new List<double>(dataLen1);
+                    int dataLen = data.Length / (4 + 4);
+                    float[] tmp_array32 = new float[dataLen * 2];
+                    spec.masses = new List<double>(dataLen);
+                    spec.intensities = new List<double>(dataLen);
                     Buffer.BlockCopy(data, 0, tmp_array32, 0, data.Length);
 
-                    for (int id = 0; id < dataLen1; id++)
+                    for (int id = 0; id < dataLen; id++)
                     {
                         spec.intensities.Add(tmp_array32[id * 2]);
                         spec.masses.Add(tmp_array32[id * 2 + 1]);
@@ -383,7 +383,7 @@ namespace Xtract
 
     public class MZMLExtractor : XmlExtractor
     {
-        public MZMLExtractor(Params pars, string mzxmlFilePath) : base(pars, mzxmlFilePath)
+        public MZMLExtractor(Params pars, string mzmlFilePath) : base(pars, mzmlFilePath)
         {
             elementScanTag = "spectrum";
         }
